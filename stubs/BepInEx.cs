@@ -13,26 +13,19 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
     }
 
@@ -55,18 +48,8 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
-
-        protected ConfigEntryBase(string section, string key, string description)
-        {
-            Section = section;
-            Key = key;
-            Description = description;
-        }
 
         // Reads a value as the .cfg file holds it, in the invariant culture.
         public void SetSerializedValue(string value)
@@ -86,8 +69,7 @@ namespace BepInEx.Configuration
             set { Value = (T)value; }
         }
 
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
-            : base(section, key, description)
+        internal ConfigEntry(T defaultValue)
         {
             Value = defaultValue;
         }
@@ -101,7 +83,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue);
             entries[key] = entry;
             return entry;
         }

@@ -15,11 +15,8 @@ namespace CommonAPI
     [AttributeUsage(AttributeTargets.Class)]
     public class CommonModuleDependency : Attribute
     {
-        public string[] Modules { get; }
-
         public CommonModuleDependency(params string[] modules)
         {
-            Modules = modules;
         }
     }
 }

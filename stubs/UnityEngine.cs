@@ -289,7 +289,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Escape = 27,
         F6 = 287,
         F7 = 288
