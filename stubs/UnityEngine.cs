@@ -165,20 +165,15 @@ namespace UnityEngine
     {
     }
 
+    // Nothing reads a texture's pixels here: drawing is printed as text, so the pixels are not kept.
     public class Texture2D : Texture
     {
-        private readonly Color[] pixels;
-        private readonly int width;
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            pixels = new Color[width * height];
         }
 
         public void SetPixel(int x, int y, Color color)
         {
-            pixels[y * width + x] = color;
         }
 
         public void Apply()

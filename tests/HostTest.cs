@@ -44,7 +44,14 @@ namespace StockExchange.Tests
         // The tax as the tick folds it in: clamped as a float.
         protected static double Tax => UnityEngine.Mathf.Clamp((float)Plugin.TaxRate.Value, 0f, 0.5f);
 
-        protected static int BuyCost => (int)System.Math.Ceiling(PriceService.GetPrice(GameMain.localStar) * (1.0 + Tax));
+        protected static int BuyCost
+        {
+            get
+            {
+                PriceService.GetQuotes(PriceService.GetPrice(GameMain.localStar), out int sailsPerCoin, out _);
+                return sailsPerCoin;
+            }
+        }
 
         /// <summary>Clicks the middle of the first thing drawn whose line holds the given text.</summary>
         protected void ClickOn(string gui, string text)
