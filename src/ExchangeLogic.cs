@@ -34,7 +34,7 @@ namespace StockExchange
         private const int EXCHANGE_PROTO_ID = 6009;
         private const int RECIPE_ID = 6010;
 
-        private const int MilliquantPerCoin = 1000;
+        private const int MilliquantsPerSail = 1000;
         private const int MaxPendingMilliquants = 100000;
 
         // ---- instrumentation ----
@@ -278,7 +278,7 @@ namespace StockExchange
             // 1.
             if (traffic.TryPickItemAtRear(beltId, itemId, null, out byte stack, out _) > 0 && stack > 0)
             {
-                frac.fluidInputCount += (int)stack;
+                frac.fluidInputCount += stack;
                 frac.fluidInputCargoCount = stack;
                 Plugin.LogInfo($"in : +{stack} #{itemId} (pending {frac.fluidInputCount})");
             }
@@ -291,7 +291,7 @@ namespace StockExchange
         {
             // Rounds up and is at least 1. For example, price 1.3 and tax 0.1 give 1.43, which
             // costs 2 sails per coin. A price that rounds to 0 still costs 1 sail.
-            int cost = System.Math.Max(1, (int)System.Math.Ceiling(price * (1.0 + tax)));
+            int cost = Math.Max(1, (int)Math.Ceiling(price * (1.0 + tax)));
             int guard = 0;
             while (frac.fluidInputCount >= cost && frac.productOutputCount < MaxOutputBuffer && guard++ < MaxConvertPerTick)
             {
@@ -307,13 +307,13 @@ namespace StockExchange
         /// </summary>
         private static void ConvertSellSails(ref FractionatorComponent frac, double price, double tax)
         {
-            double sheet = price * (1.0 - tax);                     // float sails per coin
+            double sailsPerCoin = price * (1.0 - tax);
             // Example: price 1.3 and tax 0.1 give 1.17 sails per coin, which is 1170 milliquants.
             // One coin leaves progress at 1170, which pays out 1 sail and keeps 170.
-            int add = (int)System.Math.Floor(sheet * 1000.0);       // milliquants per coin
+            int add = (int)Math.Floor(sailsPerCoin * MilliquantsPerSail);   // milliquants per coin
             // A positive rate too small to reach one milliquant still adds 1, so selling coins is
             // never a total loss to rounding.
-            if (add <= 0 && sheet > 0.0) add = 1;
+            if (add <= 0 && sailsPerCoin > 0.0) add = 1;
             int guard = 0;
             // Takes at most 4 coins per tick, and stops once progress reaches 100000 milliquants,
             // so the accumulator stays bounded while the output is blocked.
@@ -324,9 +324,9 @@ namespace StockExchange
             }
             // This drain has no per-tick count limit. It stops only when progress falls below 1000
             // or the output buffer reaches 200.
-            while (frac.progress >= MilliquantPerCoin && frac.productOutputCount < MaxOutputBuffer)
+            while (frac.progress >= MilliquantsPerSail && frac.productOutputCount < MaxOutputBuffer)
             {
-                frac.progress -= MilliquantPerCoin;
+                frac.progress -= MilliquantsPerSail;
                 frac.productOutputCount += 1;
                 Plugin.LogInfo($"sell: +1 sail (out buffer {frac.productOutputCount}, milli left {frac.progress})");
             }
@@ -337,7 +337,7 @@ namespace StockExchange
         /// </summary>
         private static void ConvertBuyPhotons(ref FractionatorComponent frac)
         {
-            int cost = System.Math.Max(1, Plugin.PhotonCoinCost.Value);
+            int cost = Math.Max(1, Plugin.PhotonCoinCost.Value);
             int guard = 0;
             while (frac.fluidInputCount >= cost && frac.productOutputCount < MaxOutputBuffer && guard++ < MaxConvertPerTick)
             {
@@ -376,13 +376,13 @@ namespace StockExchange
             int outCount = frac.productOutputCount;        // finished, awaiting port
             // Only whole sails are refunded, so progress 1170 gives back 1. The remainder below
             // 1000 is cleared further down without a refund.
-            int partialSails = (mode == MODE_SELL) ? frac.progress / MilliquantPerCoin : 0;
+            int partialSails = (mode == MODE_SELL) ? frac.progress / MilliquantsPerSail : 0;
             // fluidInputInc and fluidOutputCount are refunded as coins and sails in every mode.
             // The new mode's logic does not read them.
-            int coinSailLeft = frac.fluidInputInc;
-            int sailCoinOut = frac.fluidOutputCount;
+            int leftoverCoins = frac.fluidInputInc;
+            int leftoverSails = frac.fluidOutputCount;
 
-            Plugin.LogInfo($"[refund] frac entity={frac.entityId} mode={mode} in={inCount} out={outCount} prog={frac.progress} oldCoin={coinSailLeft} oldSail={sailCoinOut} player={player != null}");
+            Plugin.LogInfo($"[refund] frac entity={frac.entityId} mode={mode} in={inCount} out={outCount} prog={frac.progress} oldCoin={leftoverCoins} oldSail={leftoverSails} player={player != null}");
             if (player != null)
             {
                 int inItem = ModeInputItem(mode);
@@ -390,8 +390,8 @@ namespace StockExchange
                 if (inCount > 0) player.TryAddItemToPackage(inItem, inCount, 0, true, 0, false);
                 if (outCount > 0) player.TryAddItemToPackage(outItem, outCount, 0, true, 0, false);
                 if (partialSails > 0) player.TryAddItemToPackage(ITEM_SAIL, partialSails, 0, true, 0, false);
-                if (coinSailLeft > 0) player.TryAddItemToPackage(ITEM_COIN, coinSailLeft, 0, true, 0, false);
-                if (sailCoinOut > 0) player.TryAddItemToPackage(ITEM_SAIL, sailCoinOut, 0, true, 0, false);
+                if (leftoverCoins > 0) player.TryAddItemToPackage(ITEM_COIN, leftoverCoins, 0, true, 0, false);
+                if (leftoverSails > 0) player.TryAddItemToPackage(ITEM_SAIL, leftoverSails, 0, true, 0, false);
             }
 
             // Every buffer is zeroed, whether or not a player was there to receive the refund.
@@ -421,11 +421,10 @@ namespace StockExchange
         /// <summary>Current price epoch, derived from the game tick.</summary>
         public static long GetEpoch()
         {
-            double gameHoursF = 60.0;
             int configured = Math.Max(1, Plugin.PricePeriodMinutes.Value);
             // The period is 3600 ticks times the configured value. A setting of 10 gives 36000
             // ticks per epoch, and a value of 0 or less is treated as 1.
-            long period = (long)(gameHoursF * 60.0 * configured);
+            long period = 3600L * configured;
             return period > 0 ? GameMain.gameTick / period : 0L;
         }
 
@@ -489,7 +488,7 @@ namespace StockExchange
             ulong z = (h ^ (h >> 33)) * 0xff51afd7ed558ccdUL;
             ulong w = (z ^ (z >> 33)) * 0xc4ceb9fe1a85ec53UL;
             // Taking the value modulo 1000000 gives 0.000000 to 0.999999, never 1.0.
-            return (double)((w ^ (w >> 33)) % 1000000UL) / 1.0e6;
+            return ((w ^ (w >> 33)) % 1000000UL) / 1.0e6;
         }
     }
 
