@@ -249,13 +249,13 @@ namespace StockExchange
 
             // Right-anchors the chart: the x where a 356-wide area ends 16 px from the screen
             // edge, with the box itself 372 wide.
-            float w = Screen.width - 16 - 356 - 16;
-            GUI.Box(new Rect(w, 16, 372, 236), GUIContent.none, panelStyle);
-            GUI.Label(new Rect(w + 14, 24, 312, 22), L10N.T("光子证券交易所 · K 线 · ", "Photon Exchange · Chart · ") + ShortName(local), titleStyle);
-            DrawCloseButton(w + 372 - 30, 25, out chartCloseRect, out hasChartClose);
+            float left = Screen.width - 16 - 356 - 16;
+            GUI.Box(new Rect(left, 16, 372, 236), GUIContent.none, panelStyle);
+            GUI.Label(new Rect(left + 14, 24, 312, 22), L10N.T("光子证券交易所 · K 线 · ", "Photon Exchange · Chart · ") + ShortName(local), titleStyle);
+            DrawCloseButton(left + 372 - 30, 25, out chartCloseRect, out hasChartClose);
 
             long epoch = PriceService.GetEpoch();
-            double sumPrice = PriceService.GetPriceAtContinuous(local, epoch);
+            double nowPrice = PriceService.GetPriceAtContinuous(local, epoch);
 
             // 36 bars; each = one pricing period.
             const int barCount = 36;
@@ -292,7 +292,7 @@ namespace StockExchange
             maxP += span;
 
             // Plot area: 36 bars wide (~8.8px each), 144px tall.
-            float plotX = w + 40;
+            float plotX = left + 40;
             float plotY = 72;
             Color gridColor = new Color(1f, 1f, 1f, 0.08f);
             for (int g = 0; g <= 3; g++)
@@ -300,7 +300,7 @@ namespace StockExchange
                 float gy = plotY + 144f * g / 3f;
                 DrawRect(new Rect(plotX, gy, 316f, 1f), gridColor);
                 double gp = maxP - (maxP - minP) * g / 3.0;
-                GUI.Label(new Rect(w + 4, gy - 8, 34, 16), gp.ToString("0.00"), hintStyle);
+                GUI.Label(new Rect(left + 4, gy - 8, 34, 16), gp.ToString("0.00"), hintStyle);
             }
 
             // 316 px / 36 bars ≈ 8.78 px per bar; bodies are 55% of that (≈4.8 px) but never
@@ -329,10 +329,10 @@ namespace StockExchange
             }
 
             // "Now" price line
-            float nowY = PriceToY(sumPrice, minP, maxP, plotY, 144f);
+            float nowY = PriceToY(nowPrice, minP, maxP, plotY, 144f);
             DrawRect(new Rect(plotX, nowY, 316f, 1f), new Color(1f, 0.85f, 0.3f, 0.55f));
 
-            GUI.Label(new Rect(w + 14, 226, 344, 18), string.Format(L10N.T("现价 {0:0.00} ｜ 每格 {1} 分钟 ｜ 红涨绿跌 ｜ 共 {2} 格", "Now {0:0.00} | {1} min/bar | red up, green down | {2} bars"), sumPrice, Math.Max(1, Plugin.PricePeriodMinutes.Value), barCount), hintStyle);
+            GUI.Label(new Rect(left + 14, 226, 344, 18), string.Format(L10N.T("现价 {0:0.00} ｜ 每格 {1} 分钟 ｜ 红涨绿跌 ｜ 共 {2} 格", "Now {0:0.00} | {1} min/bar | red up, green down | {2} bars"), nowPrice, Math.Max(1, Plugin.PricePeriodMinutes.Value), barCount), hintStyle);
         }
 
         private static float PriceToY(double price, double min, double max, float py, float plotH)
@@ -373,30 +373,30 @@ namespace StockExchange
             // are visible so they don't overlap.
             float y0 = marketVisible ? 404 : 16;
             GUI.Box(new Rect(x, y0, 620, 344), GUIContent.none, panelStyle);
-            float w = x + 14;
+            float textX = x + 14;
             float y = y0 + 8;
-            GUI.Label(new Rect(w, y, 556, 24), string.Format(L10N.T("光子证券交易所 #{0} · {1}", "Photon Stock Exchange #{0} · {1}"), index, ShortName(star)), titleStyle);
+            GUI.Label(new Rect(textX, y, 556, 24), string.Format(L10N.T("光子证券交易所 #{0} · {1}", "Photon Stock Exchange #{0} · {1}"), index, ShortName(star)), titleStyle);
             DrawCloseButton(x + 620f - 34f, y0 + 8, out exchangeCloseRect, out hasExchangeClose);
             y += 30;
-            GUI.Label(new Rect(w, y, 590, 24), string.Format(L10N.T("状态：{0}    模式：{1}", "Status: {0}    Mode: {1}"), powerText, ExchangeLogic.ModeName(mode)), goldStyle);
+            GUI.Label(new Rect(textX, y, 590, 24), string.Format(L10N.T("状态：{0}    模式：{1}", "Status: {0}    Mode: {1}"), powerText, ExchangeLogic.ModeName(mode)), goldStyle);
             y += 27;
-            GUI.Label(new Rect(w, y, 590, 22), string.Format(L10N.T("基准价：1 能量币 = {0:0.00} 太阳帆", "Base price: 1 coin = {0:0.00} sails"), price), textStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), string.Format(L10N.T("基准价：1 能量币 = {0:0.00} 太阳帆", "Base price: 1 coin = {0:0.00} sails"), price), textStyle);
             y += 26;
-            GUI.Label(new Rect(w, y, 590, 22), string.Format(L10N.T("税后：买币 {0} 帆 = 1 币", "After tax: buy {0} sails = 1 coin"), buyNet), textStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), string.Format(L10N.T("税后：买币 {0} 帆 = 1 币", "After tax: buy {0} sails = 1 coin"), buyNet), textStyle);
             y += 26;
-            GUI.Label(new Rect(w, y, 590, 22), string.Format(L10N.T("税后：卖币 1 币 = {0:0.000} 帆", "After tax: sell 1 coin = {0:0.000} sails"), sellNet), textStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), string.Format(L10N.T("税后：卖币 1 币 = {0:0.000} 帆", "After tax: sell 1 coin = {0:0.000} sails"), sellNet), textStyle);
             y += 26;
-            GUI.Label(new Rect(w, y, 590, 22), string.Format(L10N.T("兑换光子：{0} 能量币 = 1 光子（不计税）", "Photons: {0} coins = 1 photon (tax free)"), photonCost), textStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), string.Format(L10N.T("兑换光子：{0} 能量币 = 1 光子（不计税）", "Photons: {0} coins = 1 photon (tax free)"), photonCost), textStyle);
             y += 26;
-            GUI.Label(new Rect(w, y, 590, 22), string.Format(L10N.T("仓内：输入 {0} 件 ｜ 产出 {1} 件", "Buffered: input {0}  |  output {1}"), input, output), hintStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), string.Format(L10N.T("仓内：输入 {0} 件 ｜ 产出 {1} 件", "Buffered: input {0}  |  output {1}"), input, output), hintStyle);
             y += 30;
-            GUI.Label(new Rect(w, y, 590, 22), L10N.T("切换模式（仓内物品会退还给你）：", "Switch mode (buffered items are refunded to you):"), hintStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), L10N.T("切换模式（仓内物品会退还给你）：", "Switch mode (buffered items are refunded to you):"), hintStyle);
             y += 26;
-            DrawModeButton(new Rect(w, y, 168, 28), L10N.T("卖出币（币→帆）", "Sell coins (coins->sails)"), TradeMode.SellSails, mode);
-            DrawModeButton(new Rect(w + 176, y, 168, 28), L10N.T("买入币（帆→币）", "Buy coins (sails->coins)"), TradeMode.BuySails, mode);
-            DrawModeButton(new Rect(w + 352, y, 196, 28), L10N.T("兑换光子（币→光子）", "Buy photons (coins->photons)"), TradeMode.BuyPhotons, mode);
+            DrawModeButton(new Rect(textX, y, 168, 28), L10N.T("卖出币（币→帆）", "Sell coins (coins->sails)"), TradeMode.SellSails, mode);
+            DrawModeButton(new Rect(textX + 176, y, 168, 28), L10N.T("买入币（帆→币）", "Buy coins (sails->coins)"), TradeMode.BuySails, mode);
+            DrawModeButton(new Rect(textX + 352, y, 196, 28), L10N.T("兑换光子（币→光子）", "Buy photons (coins->photons)"), TradeMode.BuyPhotons, mode);
             y += 34;
-            GUI.Label(new Rect(w, y, 590, 22), L10N.T("两侧传送带进货，中间传送带出货（无延迟）。", "Side belts = input, middle belt = output (no delay)."), hintStyle);
+            GUI.Label(new Rect(textX, y, 590, 22), L10N.T("两侧传送带进货，中间传送带出货（无延迟）。", "Side belts = input, middle belt = output (no delay)."), hintStyle);
         }
 
         private static void DrawModeButton(Rect rect, string label, TradeMode target, int currentMode)
@@ -502,7 +502,7 @@ namespace StockExchange
         {
             Texture2D t = new Texture2D(12, 12, TextureFormat.RGBA32, false);
             Color clear = new Color(1f, 1f, 1f, 0f);
-            Color x = new Color(1f, 0.38f, 0.33f, 1f);
+            Color cross = new Color(1f, 0.38f, 0.33f, 1f);
             for (int y = 0; y < 12; y++)
                 for (int px = 0; px < 12; px++)
                 {
@@ -510,8 +510,8 @@ namespace StockExchange
                     bool d2 = Mathf.Abs(px - (11 - y)) <= 1;
                     // Clears the 2×2 corners, so the 3-px-wide diagonals end short of the
                     // texture's corners.
-                    bool inArm = (px < 2 && y < 2) || (px < 2 && y > 9) || (px > 9 && y < 2) || (px > 9 && y > 9);
-                    t.SetPixel(px, y, (d1 || d2) && !inArm ? x : clear);
+                    bool inCorner = (px < 2 && y < 2) || (px < 2 && y > 9) || (px > 9 && y < 2) || (px > 9 && y > 9);
+                    t.SetPixel(px, y, (d1 || d2) && !inCorner ? cross : clear);
                 }
             t.Apply();
             return t;
