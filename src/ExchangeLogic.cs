@@ -307,13 +307,13 @@ namespace StockExchange
         /// </summary>
         private static void ConvertSellSails(ref FractionatorComponent frac, double price, double tax)
         {
-            double sailsPerCoin = price * (1.0 - tax);
+            double sailsPerCoinSold = price * (1.0 - tax);
             // Example: price 1.3 and tax 0.1 give 1.17 sails per coin, which is 1170 milliquants.
             // One coin leaves progress at 1170, which pays out 1 sail and keeps 170.
-            int add = (int)Math.Floor(sailsPerCoin * MilliquantsPerSail);   // milliquants per coin
+            int add = (int)Math.Floor(sailsPerCoinSold * MilliquantsPerSail);   // milliquants per coin
             // A positive rate too small to reach one milliquant still adds 1, so selling coins is
             // never a total loss to rounding.
-            if (add <= 0 && sailsPerCoin > 0.0) add = 1;
+            if (add <= 0 && sailsPerCoinSold > 0.0) add = 1;
             int guard = 0;
             // Takes at most 4 coins per tick, and stops once progress reaches 100000 milliquants,
             // so the accumulator stays bounded while the output is blocked.
